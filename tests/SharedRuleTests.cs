@@ -122,10 +122,14 @@ namespace VisualStudioNativeProj.Tests
             return (string)type.GetField("SchemaName", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
         }
 
+        private static FieldInfo FirstPropertyConstant(Type type)
+        {
+            return type.GetFields(BindingFlags.Static | BindingFlags.NonPublic).First(field => field.Name.EndsWith("Property"));
+        }
+
         private static string PropertyName(Type type)
         {
-            return (string)type.GetFields(BindingFlags.Static | BindingFlags.NonPublic)
-                .First(field => field.Name.EndsWith("Property")).GetValue(null);
+            return (string)FirstPropertyConstant(type).GetValue(null);
         }
 
         private static object Create(Type type, Type[] parameters, params object[] arguments)
@@ -147,8 +151,8 @@ namespace VisualStudioNativeProj.Tests
 
         private static IEvaluatedProperty Read(object view)
         {
-            string getter = view.GetType().GetFields(BindingFlags.Static | BindingFlags.NonPublic)
-                .First(field => field.Name.EndsWith("Property")).Name.Replace("Property", string.Empty);
+            string constant = FirstPropertyConstant(view.GetType()).Name;
+            string getter = constant.Substring(0, constant.Length - "Property".Length);
             return (IEvaluatedProperty)view.GetType().GetProperty(getter, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(view);
         }
     }
