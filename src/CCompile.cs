@@ -359,10 +359,11 @@ namespace VisualStudioNativeProj
                         // The match is case-insensitive, and the first matching rule wins.
                         if (StringComparer.OrdinalIgnoreCase.Equals(rule.Name, SchemaName))
                         {
-                            deserializedFallbackRule = rule;
                             // The rule gets a fixed name different from SchemaName. The bind below
                             // uses this name, so the two must stay in step.
-                            deserializedFallbackRule.Name = "6f5c3ed0b6f46faca2983ad225fc84d7f65f66e3d1869bd27d6576525e2417d3";
+                            rule.Name = "6f5c3ed0b6f46faca2983ad225fc84d7f65f66e3d1869bd27d6576525e2417d3";
+                            // Shared only once renamed, so another instance never binds it by SchemaName.
+                            deserializedFallbackRule = rule;
                             break;
                         }
                     }

@@ -363,11 +363,12 @@ namespace VisualStudioNativeProj
                         // The match is case-insensitive, and the first matching rule wins.
                         if (StringComparer.OrdinalIgnoreCase.Equals(rule.Name, SchemaName))
                         {
-                            deserializedFallbackRule = rule;
                             // The rule gets a fixed name different from SchemaName. The
                             // BindToContext call below looks it up by this same name, so the two
                             // must stay in step.
-                            deserializedFallbackRule.Name = "37d51d9f8532cf5b35e549b6a6b065e106c70c1bf6c04621bd0ebfa0dc904114";
+                            rule.Name = "37d51d9f8532cf5b35e549b6a6b065e106c70c1bf6c04621bd0ebfa0dc904114";
+                            // Shared only once renamed, so another instance never binds it by SchemaName.
+                            deserializedFallbackRule = rule;
                             break;
                         }
                     }

@@ -360,11 +360,12 @@ namespace VisualStudioNativeProj
                         // rule wins.
                         if (StringComparer.OrdinalIgnoreCase.Equals(rule.Name, SchemaName))
                         {
-                            deserializedFallbackRule = rule;
                             // The rule gets a fixed name distinct from SchemaName. The
                             // BindToContext call below looks it up by this name, so the two must
                             // stay in step.
-                            deserializedFallbackRule.Name = "47d155e9e914fc7809005c11c5b185898441f6c79b85ba672877bcb8bb8288fc";
+                            rule.Name = "47d155e9e914fc7809005c11c5b185898441f6c79b85ba672877bcb8bb8288fc";
+                            // Shared only once renamed, so another instance never binds it by SchemaName.
+                            deserializedFallbackRule = rule;
                             break;
                         }
                     }
