@@ -101,7 +101,7 @@ namespace VisualStudioNativeProj
         /// Binds in the "Project" context with no file or item.
         /// </summary>
         internal DebuggerGeneralProperties(ConfiguredProject configuredProject, IImmutableDictionary<string, IPropertyPagesCatalog> catalogs)
-            : this(configuredProject, catalogs, "Project", (string)null, (string)null, (string)null)
+            : this(configuredProject, catalogs, "Project", null, null, null)
         {
         }
 

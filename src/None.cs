@@ -104,7 +104,7 @@ namespace VisualStudioNativeProj
         /// Binds in the "Project" context with no file, item type or item name.
         /// </summary>
         internal None(ConfiguredProject configuredProject, IImmutableDictionary<string, IPropertyPagesCatalog> catalogs)
-            : this(configuredProject, catalogs, "Project", (string)null, (string)null, (string)null)
+            : this(configuredProject, catalogs, "Project", null, null, null)
         {
         }
 
