@@ -309,14 +309,13 @@ namespace VisualStudioNativeProj
                     // name is not validated here.
                     ruleStream = assembly.GetManifestResourceStream("XamlRuleToCode:general.browseobject.xaml");
                     IProjectSchemaNode projectSchemaNode = (IProjectSchemaNode)(System.Xaml.XamlServices.Load(ruleStream));
-                    foreach (var schemaObject in projectSchemaNode.GetSchemaObjects(typeof(Rule)))
+                    foreach (Rule schemaRule in projectSchemaNode.GetSchemaObjects(typeof(Rule)))
                     {
-                        Rule tmpRule = (Rule)schemaObject;
                         // The match is case-insensitive. Only the first rule with this schema name
                         // is taken.
-                        if (StringComparer.OrdinalIgnoreCase.Equals(tmpRule.Name, ConfigurationGeneralBrowseObject.SchemaName))
+                        if (StringComparer.OrdinalIgnoreCase.Equals(schemaRule.Name, ConfigurationGeneralBrowseObject.SchemaName))
                         {
-                            rule = tmpRule;
+                            rule = schemaRule;
                             // Unique all the things so that we can distinguish them if necessary.
                             rule.Name = @"ab84080cc871142a9077ff0e8a37561ec785fe3744e0554a7fe725897a3612da";
                             // The renamed rule is cached, so every later instance registers and

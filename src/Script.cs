@@ -378,14 +378,13 @@ namespace VisualStudioNativeProj
                     // own resource.
                     ruleStream = assembly.GetManifestResourceStream("XamlRuleToCode:script.xaml");
                     IProjectSchemaNode projectSchemaNode = (IProjectSchemaNode)(System.Xaml.XamlServices.Load(ruleStream));
-                    foreach (var schemaObject in projectSchemaNode.GetSchemaObjects(typeof(Rule)))
+                    foreach (Rule schemaRule in projectSchemaNode.GetSchemaObjects(typeof(Rule)))
                     {
-                        Rule tmpRule = (Rule)schemaObject;
                         // The name comparison is case-insensitive, and the loop stops at the first
                         // match.
-                        if (StringComparer.OrdinalIgnoreCase.Equals(tmpRule.Name, Script.SchemaName))
+                        if (StringComparer.OrdinalIgnoreCase.Equals(schemaRule.Name, Script.SchemaName))
                         {
-                            rule = tmpRule;
+                            rule = schemaRule;
                             // Unique all the things so that we can distinguish them if necessary.
                             rule.Name = @"3e0b87a4b5034a4155f442760aae48e980591508c1c1541373f838d42dca56fd";
                             deserializedFallbackRule = rule;

@@ -327,14 +327,13 @@ namespace VisualStudioNativeProj
                     // ScriptDebugger.xaml.
                     ruleStream = assembly.GetManifestResourceStream("XamlRuleToCode:ScriptDebugger.xaml");
                     IProjectSchemaNode projectSchemaNode = (IProjectSchemaNode)(System.Xaml.XamlServices.Load(ruleStream));
-                    foreach (var schemaObject in projectSchemaNode.GetSchemaObjects(typeof(Rule)))
+                    foreach (Rule schemaRule in projectSchemaNode.GetSchemaObjects(typeof(Rule)))
                     {
-                        Rule tmpRule = (Rule)schemaObject;
                         // Matching is case-insensitive, and only the first rule named
                         // ScriptDebugger is used.
-                        if (StringComparer.OrdinalIgnoreCase.Equals(tmpRule.Name, ScriptDebugger.SchemaName))
+                        if (StringComparer.OrdinalIgnoreCase.Equals(schemaRule.Name, ScriptDebugger.SchemaName))
                         {
-                            rule = tmpRule;
+                            rule = schemaRule;
                             // Unique all the things so that we can distinguish them if necessary.
                             rule.Name = @"b040a220e8b66928ba079892a8913f8d69323dbe556a1d9a7729da19777e84bd";
                             deserializedFallbackRule = rule;
