@@ -164,7 +164,7 @@ namespace VisualStudioNativeProj
         }
 
         /// <summary>
-        /// Gets the <see cref="IRule"/> code generated for the target <see cref="{rule.SchemaName}"/>.
+        /// Gets the <see cref="IRule"/> code generated for the target <see cref="SchemaName"/>.
         /// </summary>
         public IRule Rule { get { return rule; } }
 
